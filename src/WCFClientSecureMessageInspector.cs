@@ -15,7 +15,7 @@ namespace WCFClientSecure
 {
     /// <summary>
     /// Encrypts the header of every outgoing call not in the exclusion list and decrypts the
-    /// Metadata reply header. The keys for the reply come from the request that was sent before it.
+    /// Metadata reply header. The keys for the reply come from its own request, as the correlation state.
     /// </summary>
     public class WCFClientSecureMessageInspector : IClientMessageInspector
     {
@@ -38,11 +38,6 @@ namespace WCFClientSecure
             "http://tempuri.org/IService/ObtieneEstructuraFilaTabla",
             "http://tempuri.org/IService/ObtieneParametrosPeticion"
         };
-        /// <summary>
-        /// Set only in BeforeSendRequest and read in AfterReceiveReply, so a reply can be decrypted
-        /// only after an encrypted request has filled these keys on this instance.
-        /// </summary>
-        private EncryptKeys keys;
         public WCFClientSecureMessageInspector() 
         {
            
@@ -60,6 +55,15 @@ namespace WCFClientSecure
                     if (excludedActions.Contains(action.Replace("Response",string.Empty))) return;
                 }
                 
+                //Eliminar archivo temporal de la petición
+                var requestClientId = httpRequestMessageProperty.Headers["RequestClientID"];
+                // Only a bare file name other than "." or ".." is accepted, so the deleted file
+                // always lies directly in the temp folder.
+                if (!string.IsNullOrEmpty(requestClientId)
+                    && requestClientId == Path.GetFileName(requestClientId)
+                    && requestClientId != "." && requestClientId != "..")
+                    MessageUtils.DeleteFile(Path.Combine(System.IO.Path.GetTempPath(), requestClientId));
+
                 //Obtenemos parametro de la cabecera HTTP que nos indica si la respuesta ha sido encriptada
                 var encrypted = httpRequestMessageProperty.Headers["Encrypted"];
                 // Without the Encrypted HTTP header the reply is passed on untouched.
@@ -71,15 +75,10 @@ namespace WCFClientSecure
                 // An empty Metadata header leaves the reply as it is.
                 if (dataHeader == null || dataHeader.Length == 0) return;
 
-                //Eliminar archivo temporal de la petición
-                var requestClientId = httpRequestMessageProperty.Headers["RequestClientID"];
-                // Only a bare file name other than "." or ".." is accepted, so the deleted file
-                // always lies directly in the temp folder.
-                if (!string.IsNullOrEmpty(requestClientId)
-                    && requestClientId == Path.GetFileName(requestClientId)
-                    && requestClientId != "." && requestClientId != "..")
-                    MessageUtils.DeleteFile(Path.Combine(System.IO.Path.GetTempPath(), requestClientId));
-                
+                // The keys of this reply's own request; a request that was not encrypted has none,
+                // and its reply is left as it is.
+                var keys = correlationState as EncryptKeys;
+                if (keys == null) return;
 
                 //Desencriptar cabecera cifrada
                 dataHeader = Cryptography.Decrypt(keys.PublicKey, keys.PairKey, dataHeader);
@@ -145,6 +144,7 @@ namespace WCFClientSecure
             path = MessageUtils.MessageToFile(request);
             string requestImagesPath_1 = string.Empty;
             string requestImagesPath_2 = string.Empty;
+            EncryptKeys keys;
 
             //Retornar ruta temporal con cabeza del mensaje ya cifrada para se incorporada al mensaje de petición un paso después 
             var requestTempPath = MessageUtils.GetTempFilePathWithExtension(string.Empty);
@@ -207,8 +207,8 @@ namespace WCFClientSecure
             MessageUtils.DeleteFile(requestImagesPath_1);
             MessageUtils.DeleteFile(requestImagesPath_2);
 
-            //El mensaje ya fue reemplazado, no se requiere estado de correlación
-            return null;
+            //Las llaves de esta petición son el estado de correlación con el que se descifra su respuesta
+            return keys;
         }
 
         private AjaxResponse RetrieveParameters(string pathMessage)

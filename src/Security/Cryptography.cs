@@ -20,7 +20,7 @@ namespace WCFClientSecure.Security
             //Variable aux
             string error = "";
             //Convertir cadena en arreglo de bytes
-            byte[] bytesHeader = System.Text.Encoding.Default.GetBytes(value);
+            byte[] bytesHeader = Encoding.UTF8.GetBytes(value);
             //Encriptar header
             byte[] headerEncrypted = new DigiPro.Criptografia.AES().Encrypt(bytesHeader, publicKey, pairKey, ref error);
             //Validar si fue exitosa la encriptacion
@@ -44,7 +44,7 @@ namespace WCFClientSecure.Security
             //Validar si fue exitosa la desencriptacion
             if (!string.IsNullOrEmpty(error)) throw new Exception(error);
             //Aginar valor a la cabecera desencriptada
-            value = Encoding.Default.GetString(messageDecrypted);
+            value = Encoding.UTF8.GetString(messageDecrypted);
             return value;
         }
 

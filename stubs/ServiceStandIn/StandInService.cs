@@ -1,8 +1,9 @@
 // Stand-in for the remote service (IService, http://tempuri.org/) that WCFClientSecure's clients
 // call, which can't be had here. Over HttpListener it answers ObtieneParametrosPeticion in clear,
-// with key material made at start, and Subir encrypted, doing the service's part with the
+// with key material made for each call, and Subir encrypted, doing the service's part with the
 // library's own MessageUtils and Security.Cryptography.
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -22,9 +23,9 @@ namespace ServiceStandIn
         const string Tempuri = "http://tempuri.org/";
         readonly HttpListener listener = new HttpListener();
         readonly string folder;
-        readonly string publicKey = RandomText(32);
-        readonly string pairKey = RandomText(16);
-        readonly string complement = RandomText(40);
+        const int ComplementLength = 40;
+        // Public and Pair keys by the complement that a request's h:Metadata starts with.
+        readonly ConcurrentDictionary<string, string[]> keys = new ConcurrentDictionary<string, string[]>();
 
         /// <param name="url">Loopback prefix ending in '/', e.g. http://127.0.0.1:8733/Service/</param>
         /// <param name="folder">Where the uploaded files are saved.</param>
@@ -94,6 +95,8 @@ namespace ServiceStandIn
         /// </summary>
         string Parametros()
         {
+            string publicKey = RandomText(32), pairKey = RandomText(16), complement = RandomText(ComplementLength);
+            keys[complement] = new[] { publicKey, pairKey };
             string complemento = Cryptography.Encrypt(publicKey, pairKey, complement);
             string info = Cryptography.Encrypt(complemento.Substring(16, 32), complemento.Substring(5, 16),
                 JsonConvert.SerializeObject(new { Public = publicKey, Pair = pairKey }));
@@ -104,7 +107,8 @@ namespace ServiceStandIn
         {
             // h:Metadata holds the complement, then the encrypted header elements.
             string metadata = MessageUtils.GetInnerXMLFromElementInMessageFile(requestPath, "h:Metadata");
-            string header = Cryptography.Decrypt(publicKey, pairKey, metadata.Substring(complement.Length));
+            string[] claves = keys[metadata.Substring(0, ComplementLength)];
+            string header = Cryptography.Decrypt(claves[0], claves[1], metadata.Substring(ComplementLength));
             string packed = string.Empty, plain = string.Empty;
             string plainRequest = MessageUtils.GetTempFilePathWithExtension(".xml");
             try
@@ -120,7 +124,7 @@ namespace ServiceStandIn
                 var entries = dictionary.SelectNodes("//*[local-name()='Key']").Cast<XmlNode>()
                     .Select(key => key.InnerText + "=" + key.NextSibling.InnerText);
                 string resultado = "Archivo " + name + ", " + new FileInfo(plain).Length + " bytes; " + string.Join(", ", entries);
-                string metadataReply = Cryptography.Encrypt(publicKey, pairKey,
+                string metadataReply = Cryptography.Encrypt(claves[0], claves[1],
                     "<h:Resultado xmlns:h=\"" + Tempuri + "\">" + SecurityElement.Escape(resultado) + "</h:Resultado>");
                 context.Response.Headers.Add("Encrypted", "1");
                 context.Response.Headers.Add("RequestClientID", requestClientId);

@@ -5,6 +5,8 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
+using System.ServiceModel.Description;
 using Example;
 using Newtonsoft.Json.Linq;
 using ServiceStandIn;
@@ -94,6 +96,42 @@ namespace WCFClientSecure.Tests
         {
             Exception e = Assert.ThrowsAny<Exception>(() => Program.Subir(fixture.Service, new byte[] { 1, 2, 3 }, dictionary));
             Assert.Equal("Parámetros de petición incorrectos" + reason, e.Message);
+        }
+
+        [Fact]
+        public void EachReplyIsDecryptedWithTheKeysOfItsOwnRequest()
+        {
+            var inspector = new WCFClientSecureMessageInspector();
+            Message first = SubirRequest("uno.bin"), second = SubirRequest("dos.bin");
+            object firstKeys = inspector.BeforeSendRequest(ref first, null);
+            inspector.BeforeSendRequest(ref second, null);
+            IChannelFactory<IRequestChannel> factory = new BasicHttpBinding().BuildChannelFactory<IRequestChannel>();
+            factory.Open();
+            IRequestChannel channel = factory.CreateChannel(((IClientChannel)fixture.Service).RemoteAddress);
+            channel.Open();
+
+            Message reply = channel.Request(first);
+            inspector.AfterReceiveReply(ref reply, firstKeys);
+            Assert.EndsWith("Nombre=uno.bin", reply.Headers.GetHeader<string>("Resultado", "http://tempuri.org/"));
+
+            // An inspector that sent no encrypted request has no keys, and leaves the reply as it is.
+            reply = channel.Request(second);
+            new WCFClientSecureMessageInspector().AfterReceiveReply(ref reply, null);
+            Assert.NotEqual(-1, reply.Headers.FindHeader("Metadata", "http://tempuri.org/"));
+            foreach (string saved in Directory.GetFiles(fixture.Folder)) File.Delete(saved);
+        }
+
+        Message SubirRequest(string nombre)
+        {
+            Message request = TypedMessageConverter.Create(typeof(ArchivoRemoto), "http://tempuri.org/IService/Subir")
+                .ToMessage(new ArchivoRemoto { Archivo = new byte[] { 1, 2, 3 } }, MessageVersion.Soap11);
+            request.Headers.Add(new DictionaryHeader(new Dictionary<string, string>
+            {
+                { "Cliente", Environment.MachineName },
+                { "ParametrosSeg", fixture.Service.ObtieneParametrosPeticion() },
+                { "Nombre", nombre }
+            }));
+            return request;
         }
 
         [Fact]
