@@ -58,9 +58,9 @@ namespace WCFClientSecure
                 // A leading byte of 60 ('<') means there is no preamble, so everything is decoded.
                 // Otherwise the first three bytes are taken as the UTF-8 byte order mark the
                 // writer emitted and are dropped.
-                byte[] stringSinBOM = ms.ToArray();
-                if (stringSinBOM[0] == 60) return UTF8Encoding.UTF8.GetString(stringSinBOM, 0, stringSinBOM.Length);
-                else return UTF8Encoding.UTF8.GetString(stringSinBOM, 3, stringSinBOM.Length - 3);
+                byte[] messageBytes = ms.ToArray();
+                if (messageBytes[0] == 60) return UTF8Encoding.UTF8.GetString(messageBytes, 0, messageBytes.Length);
+                else return UTF8Encoding.UTF8.GetString(messageBytes, 3, messageBytes.Length - 3);
             }
         }
 
@@ -805,22 +805,22 @@ namespace WCFClientSecure
                 bool isEmpty = false;
                 // Unlike the client version, headerMetadata is parsed as XML here, and its
                 // elements are copied into the Header.
-                XmlReader readerNombreProceso = XmlReaderFromString(string.Format("<header>{0}</header>", headerMetadata));
+                XmlReader readerHeaderMetadata = XmlReaderFromString(string.Format("<header>{0}</header>", headerMetadata));
                 // The wrapper start tag is passed over and never written.
-                readerNombreProceso.MoveToContent(); // ubicar el reader en el inicio del archivo.
-                while (readerNombreProceso.Read())
+                readerHeaderMetadata.MoveToContent(); // ubicar el reader en el inicio del archivo.
+                while (readerHeaderMetadata.Read())
                 {
-                    switch (readerNombreProceso.NodeType)
+                    switch (readerHeaderMetadata.NodeType)
                     {
                         case XmlNodeType.Element:
-                            xmlWriter.WriteStartElement(readerNombreProceso.Prefix, readerNombreProceso.LocalName, readerNombreProceso.NamespaceURI);
-                            isEmpty = readerNombreProceso.IsEmptyElement;
-                            if (readerNombreProceso.HasAttributes)
+                            xmlWriter.WriteStartElement(readerHeaderMetadata.Prefix, readerHeaderMetadata.LocalName, readerHeaderMetadata.NamespaceURI);
+                            isEmpty = readerHeaderMetadata.IsEmptyElement;
+                            if (readerHeaderMetadata.HasAttributes)
                             {
-                                for (int i = 0; i < readerNombreProceso.AttributeCount; i++)
+                                for (int i = 0; i < readerHeaderMetadata.AttributeCount; i++)
                                 {
-                                    readerNombreProceso.MoveToAttribute(i);
-                                    xmlWriter.WriteAttributeString(readerNombreProceso.Prefix, readerNombreProceso.LocalName, readerNombreProceso.NamespaceURI, readerNombreProceso.Value);
+                                    readerHeaderMetadata.MoveToAttribute(i);
+                                    xmlWriter.WriteAttributeString(readerHeaderMetadata.Prefix, readerHeaderMetadata.LocalName, readerHeaderMetadata.NamespaceURI, readerHeaderMetadata.Value);
                                 }
                             }
                             if (isEmpty)
@@ -834,7 +834,7 @@ namespace WCFClientSecure
                             xmlWriter.WriteEndElement();
                             break;
                         case XmlNodeType.Text:
-                            xmlWriter.WriteString(readerNombreProceso.Value);
+                            xmlWriter.WriteString(readerHeaderMetadata.Value);
                             break;
                     }
                 }

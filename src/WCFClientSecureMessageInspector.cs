@@ -47,8 +47,8 @@ namespace WCFClientSecure
         {
             if (reply.Properties.TryGetValue(HttpResponseMessageProperty.Name, out object result))
             {
-                HttpResponseMessageProperty httpRequestMessageProperty = result as HttpResponseMessageProperty;
-                var action = httpRequestMessageProperty.Headers["SOAPAction"];
+                HttpResponseMessageProperty httpResponseMessageProperty = result as HttpResponseMessageProperty;
+                var action = httpResponseMessageProperty.Headers["SOAPAction"];
                 if (!string.IsNullOrEmpty(action))
                 {
                     //Si es una petición excluida enviar respuesta sin desencriptar
@@ -56,7 +56,7 @@ namespace WCFClientSecure
                 }
                 
                 //Eliminar archivo temporal de la petición
-                var requestClientId = httpRequestMessageProperty.Headers["RequestClientID"];
+                var requestClientId = httpResponseMessageProperty.Headers["RequestClientID"];
                 // Only a bare file name other than "." or ".." is accepted, so the deleted file
                 // always lies directly in the temp folder.
                 if (!string.IsNullOrEmpty(requestClientId)
@@ -65,7 +65,7 @@ namespace WCFClientSecure
                     MessageUtils.DeleteFile(Path.Combine(System.IO.Path.GetTempPath(), requestClientId));
 
                 //Obtenemos parametro de la cabecera HTTP que nos indica si la respuesta ha sido encriptada
-                var encrypted = httpRequestMessageProperty.Headers["Encrypted"];
+                var encrypted = httpResponseMessageProperty.Headers["Encrypted"];
                 // Without the Encrypted HTTP header the reply is passed on untouched.
                 if (encrypted == null || encrypted.Length == 0) return;  
 
@@ -142,8 +142,8 @@ namespace WCFClientSecure
             string path = string.Empty;
             // Every later step works on this file copy, not on the Message.
             path = MessageUtils.MessageToFile(request);
-            string requestImagesPath_1 = string.Empty;
-            string requestImagesPath_2 = string.Empty;
+            string requestImagesPath = string.Empty;
+            string requestImagesCompressPath = string.Empty;
             EncryptKeys keys;
 
             //Retornar ruta temporal con cabeza del mensaje ya cifrada para se incorporada al mensaje de petición un paso después 
@@ -181,13 +181,13 @@ namespace WCFClientSecure
             }
 
             //3.- Generar copia del archivo original que no incluya las imagenes y guardarlo como temporal
-            MessageUtils.ExtractFileImagesOfMessageFileInClient(path, ref requestImagesPath_1, ref requestImagesPath_2);
+            MessageUtils.ExtractFileImagesOfMessageFileInClient(path, ref requestImagesPath, ref requestImagesCompressPath);
 
             //4.- Cifrar cabecera del mensaje
             var encryptedClientHeader = MessageUtils.EncriptHeader(MessageUtils.GetOuterXMLFromElementInMessageFile(path, "s:Header"), keys);
 
             //5.- Incorporar parametros de seguridad a la copia temporal eliminando las imagenes en caso de existir y guardarla como temporal
-            MessageUtils.CreaRequestToFileInClient(requestTempPath, encryptedClientHeader, requestImagesPath_2);
+            MessageUtils.CreaRequestToFileInClient(requestTempPath, encryptedClientHeader, requestImagesCompressPath);
 
             //6.- Crear mensaje para envio
             var requestMsg = MessageUtils.CreateMessageFromFileXML(request.Version, requestTempPath);
@@ -204,8 +204,8 @@ namespace WCFClientSecure
             //Eliminar temporales
             MessageUtils.DeleteFile(path);
             // These paths are filled by ExtractFileImagesOfMessageFileInClient above.
-            MessageUtils.DeleteFile(requestImagesPath_1);
-            MessageUtils.DeleteFile(requestImagesPath_2);
+            MessageUtils.DeleteFile(requestImagesPath);
+            MessageUtils.DeleteFile(requestImagesCompressPath);
 
             //Las llaves de esta petición son el estado de correlación con el que se descifra su respuesta
             return keys;
@@ -215,13 +215,13 @@ namespace WCFClientSecure
         {
             AjaxResponse responseAjax = new AjaxResponse();
             responseAjax.Mensaje = "Parámetros de petición incorrectos"; //Mensaje de respuesta por defecto.
-            string key = "";
+            string error = "";
             string cliente = null;
             string confApi = null;
             string clienteInputValue = Environment.MachineName;
-            var xmlDocument = MessageUtils.GetOuterXMLFromElementInMessageFile(pathMessage, "h:dictionary");
+            var dictionaryXml = MessageUtils.GetOuterXMLFromElementInMessageFile(pathMessage, "h:dictionary");
             XmlDocument doc = new XmlDocument();
-            doc.LoadXml(xmlDocument);
+            doc.LoadXml(dictionaryXml);
             XmlNodeList keyNodes = doc.SelectNodes("//*[local-name()='Key']");
             // The entry whose Key text is exactly "Cliente" wins if it appears first. Its value is
             // the last child of the same entry.
@@ -231,10 +231,10 @@ namespace WCFClientSecure
                 responseAjax.Mensaje = $"{responseAjax.Mensaje}, No se encontró el parámetro [Cliente]";
                 return responseAjax;
             }
-            XmlNode nodo_1 = keyNodo.ParentNode;
-            cliente = nodo_1.LastChild.InnerText;
+            XmlNode clienteNodo = keyNodo.ParentNode;
+            cliente = clienteNodo.LastChild.InnerText;
             //Remover hijo de documento
-            doc.FirstChild.RemoveChild(nodo_1);
+            doc.FirstChild.RemoveChild(clienteNodo);
             //Valor de key de parametro confApi
             keyNodo = keyNodes.Cast<XmlNode>().FirstOrDefault(n => n.InnerText == "ParametrosSeg");
             if (keyNodo == null)
@@ -242,14 +242,14 @@ namespace WCFClientSecure
                 responseAjax.Mensaje = $"{responseAjax.Mensaje}, No se encontró el parámetro [ParametrosSeg]";
                 return responseAjax;
             }
-            XmlNode nodo_2 = keyNodo.ParentNode;
-            confApi = nodo_2.LastChild.InnerText;
+            XmlNode parametrosSegNodo = keyNodo.ParentNode;
+            confApi = parametrosSegNodo.LastChild.InnerText;
             //Remover hijo de documento
-            doc.FirstChild.RemoveChild(nodo_2);
+            doc.FirstChild.RemoveChild(parametrosSegNodo);
             //Convertir el documento XML en un [string] de nuevo sin los parámetros de seguridad
-            var newXmlDocument = doc.FirstChild.InnerXml;
+            var newDictionaryXml = doc.FirstChild.InnerXml;
             //Cambiar xml en archivo
-            MessageUtils.ChangeInnerXMLElementInMessageFile(pathMessage, "h:dictionary", newXmlDocument);
+            MessageUtils.ChangeInnerXMLElementInMessageFile(pathMessage, "h:dictionary", newDictionaryXml);
 
             if (string.IsNullOrEmpty(confApi))
             {
@@ -280,9 +280,9 @@ namespace WCFClientSecure
                 // The AES key and IV are cut from Complemento, so it needs at least 48 characters
                 // (16 + 32). A shorter value throws inside the try and is reported as a failed
                 // response.
-                byte[] infoDecrypt = aesDigipro.Decrypt(infoByte, confApiJson.Complemento.Substring(16, 32), confApiJson.Complemento.Substring(5, 16), ref key);
+                byte[] infoDecrypt = aesDigipro.Decrypt(infoByte, confApiJson.Complemento.Substring(16, 32), confApiJson.Complemento.Substring(5, 16), ref error);
                 //Validar si no existe error
-                if (!string.IsNullOrEmpty(key))
+                if (!string.IsNullOrEmpty(error))
                 {
                     responseAjax.Mensaje = $"{responseAjax.Mensaje}, Error al descifrar el parámetro [Info]";
                     return responseAjax;
@@ -297,9 +297,9 @@ namespace WCFClientSecure
                 byte[] compByte = System.Convert.FromBase64String(confApiJson.Complemento);
                 // The same Complemento string, read as base64, is the ciphertext here. It is
                 // decrypted with the Public and Pair keys taken from Info.
-                byte[] compDecrypt = aesDigipro.Decrypt(compByte, infoJson.Public, infoJson.Pair, ref key);
+                byte[] compDecrypt = aesDigipro.Decrypt(compByte, infoJson.Public, infoJson.Pair, ref error);
                 //Validar si no existe error
-                if (!string.IsNullOrEmpty(key))
+                if (!string.IsNullOrEmpty(error))
                 {
                     responseAjax.Mensaje = $"{responseAjax.Mensaje}, Error al descifrar el parámetro [Complemento]";
                     return responseAjax;
