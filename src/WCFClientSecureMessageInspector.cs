@@ -124,11 +124,8 @@ namespace WCFClientSecure
                 //Convertir el documento XML en un [string]
                 xmlDocumentString = MessageUtils.XmlDocumentToString(xmlDocument);
 
-                //Finalmente convertir el [string] en mensaje
-                var newMessage =  MessageUtils.CreateMessageFromString(reply.Version, xmlDocumentString);
-
-                //Añadir nuevo mensaje desencriptado
-                reply = newMessage;
+                //Finalmente convertir el [string] en mensaje y añadir nuevo mensaje desencriptado
+                reply = MessageUtils.CreateMessageFromString(reply.Version, xmlDocumentString);
 
             }
         }
@@ -139,9 +136,8 @@ namespace WCFClientSecure
             if (excludedActions.Contains(request.Headers.Action)) return null;
             //1.- Parsear el mensaje y extraer los parametros del API Service para obtener llaves de cifrado
             //1.1.-Crear copia del archivo en temp
-            string path = string.Empty;
             // Every later step works on this file copy, not on the Message.
-            path = MessageUtils.MessageToFile(request);
+            string path = MessageUtils.MessageToFile(request);
             string requestImagesPath = string.Empty;
             string requestImagesCompressPath = string.Empty;
             EncryptKeys keys;
@@ -189,10 +185,8 @@ namespace WCFClientSecure
             //5.- Incorporar parametros de seguridad a la copia temporal eliminando las imagenes en caso de existir y guardarla como temporal
             MessageUtils.CreaRequestToFileInClient(requestTempPath, encryptedClientHeader, requestImagesCompressPath);
 
-            //6.- Crear mensaje para envio
-            var requestMsg = MessageUtils.CreateMessageFromFileXML(request.Version, requestTempPath);
-            //Añadir nuevo mensaje cifrado
-            request = requestMsg;
+            //6.- Crear mensaje para envio y añadir nuevo mensaje cifrado
+            request = MessageUtils.CreateMessageFromFileXML(request.Version, requestTempPath);
 
             HttpRequestMessageProperty httpRequestMessageProperty = new HttpRequestMessageProperty();
             httpRequestMessageProperty.Headers.Add("Encrypted", "1");
@@ -305,7 +299,7 @@ namespace WCFClientSecure
                     return responseAjax;
                 }
                 //Asignar response de parámetros discifrados
-                object comp = Encoding.ASCII.GetString(compDecrypt);
+                string comp = Encoding.ASCII.GetString(compDecrypt);
                 // This shape (info.Public, info.Pair, comp) must match the anonymous type read in
                 // BeforeSendRequest. A renamed property arrives there as null.
                 responseAjax.ReturnedObject = JsonConvert.SerializeObject(new

@@ -25,9 +25,8 @@ namespace WCFClientSecure.Security
             byte[] headerEncrypted = new DigiPro.Criptografia.AES().Encrypt(bytesHeader, publicKey, pairKey, ref error);
             //Validar si fue exitosa la encriptacion
             if (!string.IsNullOrEmpty(error)) throw new Exception(error);
-            //Codificar datos en base 64 y añadir al header result
-            value = Convert.ToBase64String(headerEncrypted);
-            return value;
+            //Codificar datos en base 64 y retornar el header result
+            return Convert.ToBase64String(headerEncrypted);
         }
 
         /// <summary>
@@ -43,9 +42,8 @@ namespace WCFClientSecure.Security
             byte[] messageDecrypted = new DigiPro.Criptografia.AES().Decrypt(messageEncrypted, publicKey, pairKey, ref error);
             //Validar si fue exitosa la desencriptacion
             if (!string.IsNullOrEmpty(error)) throw new Exception(error);
-            //Aginar valor a la cabecera desencriptada
-            value = Encoding.UTF8.GetString(messageDecrypted);
-            return value;
+            //Retornar la cabecera desencriptada
+            return Encoding.UTF8.GetString(messageDecrypted);
         }
 
         /// <summary>
