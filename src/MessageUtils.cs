@@ -223,7 +223,7 @@ namespace WCFClientSecure
                                 {
                                     // Each call decodes the next chunk of base64 and returns 0 at
                                     // the end. The reader then sits past the end tag.
-                                    while ((count = xmlReader.ReadElementContentAsBase64(buffer, 0, 40 * 1024)) > 0)
+                                    while ((count = xmlReader.ReadElementContentAsBase64(buffer, 0, buffer.Length)) > 0)
                                     {
                                         wb.Write(buffer, 0, count);
                                     }
